@@ -28,6 +28,7 @@ namespace TalroRia
 
         private static void Main(string[] args)
         {
+            if (args.Length > 0) path = Path.GetFullPath(args[0]);
             while (true)
             {
                 configConsole();
@@ -35,6 +36,7 @@ namespace TalroRia
                 fullNameOffset = path.IndexOf("@dravenex-life");
                 fsw = new FileSystemWatcher();
                 fsw.Path = path;
+                fsw.IncludeSubdirectories = true;
                 fsw.Created += new FileSystemEventHandler(folderStructureChanged);
                 fsw.Changed += new FileSystemEventHandler(folderStructureChanged);
                 fsw.Renamed += new RenamedEventHandler(folderStructureChanged);
