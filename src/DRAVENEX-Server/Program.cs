@@ -34,6 +34,7 @@ namespace TalroRia
                 configConsole();
 
                 fullNameOffset = path.IndexOf("@dravenex-life");
+                if (fullNameOffset < 0) fullNameOffset = path.LastIndexOf(new DirectoryInfo(path).Name);
                 fsw = new FileSystemWatcher();
                 fsw.Path = path;
                 fsw.IncludeSubdirectories = true;
@@ -50,7 +51,7 @@ namespace TalroRia
                 {
                     Int32 port = 60420;
                     IPAddress ipAddress = IPAddress.Parse(Dns.GetHostByName(Dns.GetHostName()).AddressList[0].ToString());
-                    TcpListener listener = new TcpListener(ipAddress, port);
+                    using TcpListener listener = new TcpListener(ipAddress, port);
 
                     listener.Start();
                     Console.WriteLine("Current path: " + path);
@@ -65,22 +66,40 @@ namespace TalroRia
                             Console.WriteLine("---------------------" + DateTime.Now + "---------------------");
                             Console.WriteLine("Client recieved at " + socket.RemoteEndPoint + "\n");
                             string folderStructureString = string.Join("\n", folderStructure);
-                            socket.Send(new System.Text.ASCIIEncoding().GetBytes(folderStructureString.Length.ToString()));
-                            socket.Send(new System.Text.ASCIIEncoding().GetBytes(folderStructureString));
-                            Console.WriteLine("Sended folder structure successfully! \n\n");
+                            try
+                            {
+                                socket.Send(new System.Text.ASCIIEncoding().GetBytes(folderStructureString.Length.ToString()));
+                                socket.Send(new System.Text.ASCIIEncoding().GetBytes(folderStructureString));
+                                Console.WriteLine("Sended folder structure successfully! \n\n");
+                            }
+                            catch (SocketException e)
+                            {
+                                Console.WriteLine("Error: " + e.Message + "\n\n");
+                            }
                             socket.Close();
                         }).Start();
                     }
                 }
-                catch
+                catch (Exception e)
                 {
+                    Console.WriteLine("Error: " + e.Message);
+                    fsw.Dispose();
+                    Thread.Sleep(1000);
                 }
             }
         }
 
         private static void folderStructureChanged(object sender, FileSystemEventArgs e)
         {
-            folderStructure = buildFolderStructure();
+            try
+            {
+                folderStructure = buildFolderStructure();
+            }
+            catch (IOException ex)
+            {
+                Console.WriteLine("Error: " + ex.Message);
+                return;
+            }
             Console.WriteLine("Creating the folder Structure");
             Console.WriteLine("Changed folder Structure:\n" + string.Join("\n", folderStructure) + "\n\n");
         }
@@ -131,8 +150,8 @@ namespace TalroRia
 
         private static string getHash(string filename)
         {
-            FileStream file = System.IO.File.OpenRead(filename);
-            MD5 md5 = new MD5CryptoServiceProvider();
+            using FileStream file = System.IO.File.OpenRead(filename);
+            using MD5 md5 = new MD5CryptoServiceProvider();
             byte[] retVal = md5.ComputeHash(file);
             file.Close();
             return BitConverter.ToString(retVal).Replace("-", "").ToLower();

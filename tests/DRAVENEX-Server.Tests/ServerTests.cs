@@ -14,7 +14,7 @@ namespace TalroRia.Tests
     // Port 60420 is fixed, so these tests run one after another in one class, one server at a time.
     public class ServerTests : IDisposable
     {
-        private readonly string root = Path.Combine(Directory.CreateTempSubdirectory().FullName, "@dravenex-life");
+        private string root = Path.Combine(Directory.CreateTempSubdirectory().FullName, "@dravenex-life");
         private readonly StringBuilder output = new StringBuilder();
         private Process server;
         private IPEndPoint endPoint;
@@ -80,21 +80,30 @@ namespace TalroRia.Tests
         private string fileLine(params string[] names)
         {
             string hash = Convert.ToHexString(MD5.HashData(File.ReadAllBytes(Path.Combine(root, Path.Combine(names))))).ToLower();
-            return @"type=""file"" value=""@dravenex-life/" + string.Join("/", names) + @""" hash=""" + hash + @"""";
+            return @"type=""file"" value=""" + Path.GetFileName(root) + "/" + string.Join("/", names) + @""" hash=""" + hash + @"""";
         }
 
-        [Fact]
-        public void ServesTheListingOfTheFolder()
+        [Theory]
+        [InlineData("@dravenex-life")]
+        [InlineData("downloads")]
+        public void ServesTheListingOfTheFolder(string name)
         {
+            if (name != Path.GetFileName(root)) Directory.Move(root, root = Path.Combine(Path.GetDirectoryName(root), name));
             startServer();
+            using (var reset = new TcpClient())
+            {
+                reset.Connect(endPoint);
+                reset.LingerState = new LingerOption(true, 0);
+            }
+            Assert.True(poll(() => printed().Contains("Sended") || printed().Contains("Error: ")), "a client that left took the server down");
             string[] lines = fetch().Split('\n');
             Array.Sort(lines, 1, 2, StringComparer.Ordinal);
             Assert.Equal(new[]
             {
-                @"type=""folder"" value=""@dravenex-life""",
+                @"type=""folder"" value=""" + name + @"""",
                 fileLine("a.txt"),
                 fileLine("b.txt"),
-                @"type=""folder"" value=""@dravenex-life/sub""",
+                @"type=""folder"" value=""" + name + @"/sub""",
                 fileLine("sub", "c.txt"),
             }, lines);
         }
@@ -105,8 +114,26 @@ namespace TalroRia.Tests
             startServer();
             File.WriteAllText(Path.Combine(root, "sub", "c.txt"), "rewritten");
             Assert.True(poll(() => fetch().Split('\n').Contains(fileLine("sub", "c.txt"))), "nested rewrite never served");
+            using (var held = new FileStream(Path.Combine(root, "b.txt"), FileMode.Append, FileAccess.Write, FileShare.None))
+            {
+                held.WriteByte(33);
+                held.Flush();
+                Assert.True(poll(() => printed().Contains("Error: ")), "a file being written was never reported");
+            }
             File.WriteAllText(Path.Combine(root, "new.txt"), "added");
             Assert.True(poll(() => fetch().Split('\n').Contains(fileLine("new.txt")) && printed().Contains(fileLine("new.txt"))), "top-level file never served and printed");
+        }
+
+        [Fact]
+        public void APortInUseIsReportedAndTriedAgain()
+        {
+            var holder = new TcpListener(Dns.GetHostByName(Dns.GetHostName()).AddressList[0], 60420);
+            Assert.True(IPAddress.IsLoopback(((IPEndPoint)holder.LocalEndpoint).Address));
+            holder.Start();
+            new Thread(() => { poll(() => printed().Contains("Error: ")); holder.Stop(); }).Start();
+            startServer();
+            Assert.Contains("Error: Address already in use", printed());
+            fetch();
         }
 
         [Fact]
