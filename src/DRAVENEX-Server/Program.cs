@@ -112,14 +112,14 @@ namespace TalroRia
             {
                 arrDir.Add(@"type=""folder"" value=""" + dir.Name + @"""");
 
-                foreach (FileInfo files in dir.GetFiles())
+                foreach (FileInfo file in dir.GetFiles())
                 {
-                    arrDir.Add(@"type=""file"" value=""" + files.FullName.Substring(fullNameOffset) + @""" hash=""" + getHash(files.FullName) + @"""");
+                    arrDir.Add(@"type=""file"" value=""" + file.FullName.Substring(fullNameOffset) + @""" hash=""" + getHash(file.FullName) + @"""");
                 }
 
-                foreach (DirectoryInfo directorys in dir.GetDirectories())
+                foreach (DirectoryInfo directory in dir.GetDirectories())
                 {
-                    arrDir.AddRange(getSubdirectoryStructure(directorys));
+                    arrDir.AddRange(getSubdirectoryStructure(directory));
                 }
             }
             else
@@ -136,14 +136,14 @@ namespace TalroRia
             List<string> arrDir = new List<string>();
             arrDir.Add(@"type=""folder"" value=""" + dir.FullName.Substring(fullNameOffset) + @"""");
 
-            foreach (FileInfo files in dir.GetFiles())
+            foreach (FileInfo file in dir.GetFiles())
             {
-                arrDir.Add(@"type=""file"" value=""" + files.FullName.Substring(fullNameOffset) + @""" hash=""" + getHash(files.FullName) + @"""");
+                arrDir.Add(@"type=""file"" value=""" + file.FullName.Substring(fullNameOffset) + @""" hash=""" + getHash(file.FullName) + @"""");
             }
 
-            foreach (DirectoryInfo directorys in dir.GetDirectories())
+            foreach (DirectoryInfo directory in dir.GetDirectories())
             {
-                arrDir.AddRange(getSubdirectoryStructure(directorys));
+                arrDir.AddRange(getSubdirectoryStructure(directory));
             }
             return arrDir;
         }
