@@ -50,12 +50,12 @@ namespace TalroRia
                 try
                 {
                     Int32 port = 60420;
-                    IPAddress ipAddress = IPAddress.Parse(Dns.GetHostByName(Dns.GetHostName()).AddressList[0].ToString());
+                    IPAddress ipAddress = Dns.GetHostByName(Dns.GetHostName()).AddressList[0];
                     using TcpListener listener = new TcpListener(ipAddress, port);
 
                     listener.Start();
                     Console.WriteLine("Current path: " + path);
-                    Console.WriteLine("Server opened at " + ipAddress.ToString() + "/" + port);
+                    Console.WriteLine("Server opened at " + ipAddress + "/" + port);
                     Console.WriteLine("Waiting for connections...\n\n");
 
                     while (true)
